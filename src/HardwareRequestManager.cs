@@ -217,7 +217,7 @@ namespace IxleLix {
                     if (!found) {
                         // Any printer not reported as ZEBRA is registered with the receipt type,
                         // so every non-label printer becomes a receipt device.
-                        var typeId = printer.PrinterType == PrinterType.ZEBRA ? ZebraTypeId : ReceiptTypeId;
+                        var typeId = printer.PrinterType == Printer.PrinterTypes.ZEBRA ? ZebraTypeId : ReceiptTypeId;
                         devicesToAdd.Add(new HintsDevice {
                             LocalId = printer.Name, //ZEBRA
                             Name = printer.Name,
@@ -578,7 +578,7 @@ namespace IxleLix {
                         try {
                             // A scan failure reports its error, and then the empty filename also
                             // reports "Unable to upload scan."
-                            imgFilename = wiaScanner.Scan("FORMAT_PNG", ((ScannerRequest)request).RequestedDpi, 1);
+                            imgFilename = wiaScanner.Scan(WiaScanner.FORMAT_PNG, ((ScannerRequest)request).RequestedDpi, 1);
                         } catch (Exception e) {
                             networkManager.SendStatusUpdate(StatusLevel.ERROR, "Error Scanning: " + e.Message);
                         }

@@ -78,8 +78,12 @@ namespace IxleLix
             }
         }
 
+        /// <summary>
+        /// Makes the next PreferredUri read probe the servers again.
+        /// </summary>
         private void resetPreferredUri()
         {
+            this.preferredUri = NetworkStatusType.NONE;
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using WIA;
 
@@ -145,6 +146,34 @@ namespace IxleLix
             SetWIAProperty(scannnerItem.Properties, "6147", scanDpi);
             SetWIAProperty(scannnerItem.Properties, "6148", scanDpi);
             SetWIAProperty(scannnerItem.Properties, "6146", colorMode);
+        }
+
+        /// <summary>
+        /// Sets one property. The device's refusal of a value is thrown to the caller.
+        /// </summary>
+        public static void SetWIAProperty(WIA.IProperties properties, object propName, object propValue)
+        {
+            WIA.Property property = properties.get_Item(ref propName);
+            property.set_Value(ref propValue);
+        }
+
+        /// <summary>
+        /// Scans one page from the feeder when it is ready, else from the flatbed, at the supported
+        /// dpi nearest the request. Returns the full path of the image saved in the temp folder.
+        /// </summary>
+        public string Scan(string imageFormat, int dpi, int colorMode)
+        {
+            object handlingStatus = WIA_PROPERTIES.WIA_DPS_DOCUMENT_HANDLING_STATUS.ToString();
+            uint status = Convert.ToUInt32(_device.Properties.get_Item(ref handlingStatus).get_Value());
+            uint handling = (status & WIA_DPS_DOCUMENT_HANDLING_STATUS.FEED_READY) != 0 ? WIA_DPS_DOCUMENT_HANDLING_SELECT.FEEDER : WIA_DPS_DOCUMENT_HANDLING_SELECT.FLATBED;
+            SetWIAProperty(_device.Properties, WIA_PROPERTIES.WIA_DPS_DOCUMENT_HANDLING_SELECT.ToString(), (int)handling);
+            var item = _device.Items[1];
+            AdjustScannerSettings(item, snapDPI(dpi), colorMode);
+            WIA.ImageFile image = (WIA.ImageFile)item.Transfer(imageFormat);
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + "." + image.FileExtension);
+            Logger.debug("WiaScanner.Scan dpi:" + dpi + " saving:" + path);
+            image.SaveFile(path);
+            return path;
         }
 
         /// <summary>
