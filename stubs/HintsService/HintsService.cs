@@ -32,10 +32,21 @@ namespace HintsService
         private int nextId = 1;
         private HttpListener listener;
 
+        private readonly List<string[]> received = new List<string[]>();
+
         /// <summary>
-        /// Every request received: method, path and body.
+        /// A copy of every request received so far: method, path and body.
         /// </summary>
-        public List<string[]> Received { get; private set; }
+        public List<string[]> Received
+        {
+            get
+            {
+                lock (state)
+                {
+                    return new List<string[]>(received);
+                }
+            }
+        }
 
         public static void Main(string[] args)
         {
@@ -46,7 +57,6 @@ namespace HintsService
 
         public HintsServer(params string[] locationNames)
         {
-            Received = new List<string[]>();
             foreach (string name in locationNames)
             {
                 AddLocation(name);
@@ -97,7 +107,7 @@ namespace HintsService
             string text = multipart ? SaveUpload(body, request.ContentType) : Encoding.UTF8.GetString(body);
             lock (state)
             {
-                Received.Add(new[] { request.HttpMethod, path, text });
+                received.Add(new[] { request.HttpMethod, path, text });
             }
             Console.WriteLine(request.HttpMethod + " " + path + " " + text.Replace("\r", " ").Replace("\n", " "));
 
@@ -284,30 +294,37 @@ namespace HintsService
         }
 
         /// <summary>
-        /// Saves the file part of a multipart upload under uploads/ and returns where it went.
+        /// Saves the file part of a multipart upload under uploads/. Returns the parts as
+        /// name=value pairs, the file part's value being where it was saved.
         /// </summary>
         private string SaveUpload(byte[] body, string contentType)
         {
             Encoding bytesAsText = Encoding.GetEncoding("ISO-8859-1");
             string boundary = "--" + Regex.Match(contentType, "boundary=\"?([^\";]+)").Groups[1].Value;
-            string saved = "no file";
+            var parts = new List<string>();
             foreach (string part in bytesAsText.GetString(body).Split(new[] { boundary }, StringSplitOptions.None))
             {
                 int headerEnd = part.IndexOf("\r\n\r\n");
-                Match file = Regex.Match(part.Substring(0, Math.Max(headerEnd, 0)), "name=\"?file\"?;\\s*filename=\"?([^\";\\r\\n]+)");
-                if (headerEnd < 0 || !file.Success)
+                Match name = Regex.Match(part.Substring(0, Math.Max(headerEnd, 0)), "name=\"?([^\";\\r\\n]+)\"?(;\\s*filename=\"?([^\";\\r\\n]+))?");
+                if (headerEnd < 0 || !name.Success)
                 {
                     continue;
                 }
-                Directory.CreateDirectory("uploads");
-                lock (state)
-                {
-                    saved = Path.Combine("uploads", (nextId++) + "-" + Path.GetFileName(file.Groups[1].Value));
-                }
                 // The part's content ends with the CRLF before the next boundary.
-                File.WriteAllBytes(saved, bytesAsText.GetBytes(part.Substring(headerEnd + 4, part.Length - headerEnd - 6)));
+                string content = part.Substring(headerEnd + 4, part.Length - headerEnd - 6);
+                if (name.Groups[3].Success)
+                {
+                    Directory.CreateDirectory("uploads");
+                    lock (state)
+                    {
+                        string saved = Path.Combine("uploads", (nextId++) + "-" + Path.GetFileName(name.Groups[3].Value));
+                        File.WriteAllBytes(saved, bytesAsText.GetBytes(content));
+                        content = saved;
+                    }
+                }
+                parts.Add(name.Groups[1].Value + "=" + Encoding.UTF8.GetString(bytesAsText.GetBytes(content)));
             }
-            return saved;
+            return string.Join("&", parts);
         }
 
         private static string Success(object data)
