@@ -14,7 +14,6 @@ namespace WIA
 {
     public enum WiaDeviceType
     {
-        UnspecifiedDeviceType = 0,
         ScannerDeviceType = 1
     }
 
