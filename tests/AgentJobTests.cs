@@ -54,8 +54,7 @@ namespace IxleLix.Tests
             string devices = Stand.Devices("scanners/scan-reg=Flatbed Reg", "printers/Receipt Reg=EPSON TM-T20 Receipt");
             Location location = await Stand.NewLocation("Register");
             long log = Stand.LogLength;
-            HardwareRequestManager agent = Stand.StartAgent(location);
-            try
+            await Stand.WithAgent(location, async () =>
             {
                 var registered = await Stand.LocationDevices(location, 2);
                 Assert.Equal(new[] { "FLAT_BED scan-reg", "RECEIPT Receipt Reg" }, registered.Select(d => d["deviceRole"] + " " + d["ip"]).OrderBy(d => d));
@@ -71,11 +70,7 @@ namespace IxleLix.Tests
                 registered = await Stand.LocationDevices(location, 3);
                 Assert.Equal(3, registered.Count);
                 Assert.Contains(registered, d => (string)d["ip"] == "Label Reg" && (string)d["deviceRole"] == "ZEBRA" && (int)d["isPrimary"] == 1);
-            }
-            finally
-            {
-                agent.StopInfiniteLoop();
-            }
+            });
         }
 
         [Fact]
@@ -84,8 +79,7 @@ namespace IxleLix.Tests
             Stand.Devices("scanners/scan-page=Flatbed Page");
             Location location = await Stand.NewLocation("Scan");
             long log = Stand.LogLength;
-            HardwareRequestManager agent = Stand.StartAgent(location);
-            try
+            await Stand.WithAgent(location, async () =>
             {
                 await Stand.LocationDevices(location, 1);
                 await Stand.Queue(location, "PAGE_SCAN", "\"requestedDpi\":100,\"typeId\":\"77\",\"detailName\":\"Licence\",\"type\":\"ID\"");
@@ -96,11 +90,7 @@ namespace IxleLix.Tests
                 {
                     Assert.Equal(new Size(850, 1100), image.Size);
                 }
-            }
-            finally
-            {
-                agent.StopInfiniteLoop();
-            }
+            });
         }
 
         [Fact]
@@ -109,18 +99,13 @@ namespace IxleLix.Tests
             string devices = Stand.Devices("printers/Epson Desk=EPSON TM-T88V Receipt", "printers/Star Desk=Star TSP100");
             Location location = await Stand.NewLocation("Receipt");
             long log = Stand.LogLength;
-            HardwareRequestManager agent = Stand.StartAgent(location);
-            try
+            await Stand.WithAgent(location, async () =>
             {
                 await Stand.LocationDevices(location, 2);
                 await Stand.Queue(location, "PRINT_RECEIPT", "\"printContentType\":\"WEBPAGE\",\"printPopDrawer\":true,"
                     + "\"printContent\":\"<html><body>\\n  <h2>Shop</h2>\\n  <p>Tea &amp; cake</p><br>Total 3.50\\n</body></html>\"");
                 await Stand.WaitForLog(log, "message: Receipt printed.");
-            }
-            finally
-            {
-                agent.StopInfiniteLoop();
-            }
+            });
             string epson = Path.Combine(devices, "printers", "Epson Desk");
             Assert.Equal("Shop\nTea & cake\n\nTotal 3.50", File.ReadAllText(Path.Combine(epson, "1.prn")));
             Assert.Equal(new byte[] { 27, 112, 0, 0x55, 0x55, 10 }, File.ReadAllBytes(Path.Combine(epson, "2.prn")));
@@ -141,19 +126,14 @@ namespace IxleLix.Tests
             File.WriteAllText(Path.Combine(devices, "printers", "Label Off", "offline"), "");
             Location location = await Stand.NewLocation("Errors");
             long log = Stand.LogLength;
-            HardwareRequestManager agent = Stand.StartAgent(location);
-            try
+            await Stand.WithAgent(location, async () =>
             {
                 await Stand.LocationDevices(location, 1);
                 await Stand.Queue(location, "PRINT_ZEBRA", "\"printContent\":\"%5EXA%5EXZ\"");
                 await Stand.WaitForLog(log, "Status: ERROR message: Error Offline. Check Printer.");
                 await Stand.Queue(location, "PRINT_RECEIPT", "\"printContent\":\"<p>Hi</p>\"");
                 await Stand.WaitForLog(log, "Status: ERROR message: Selected receipt printer cannot be located.");
-            }
-            finally
-            {
-                agent.StopInfiniteLoop();
-            }
+            });
             Assert.False(File.Exists(Path.Combine(devices, "printers", "Label Off", "1.prn")));
         }
 

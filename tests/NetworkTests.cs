@@ -1,10 +1,10 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using Xunit;
 
 namespace IxleLix.Tests
@@ -59,7 +59,7 @@ namespace IxleLix.Tests
             Assert.Equal("{\"detailCategory\":\"scanner\",\"detailName\":\"dpi\",\"detailValue\":\"300\",\"deviceId\":\"9\"}", Stand.Body("util/device/detail/create"));
 
             string created = await networkManager.PostNewDevice("Calls Label", name, "Calls Label", "1");
-            string deviceId = (string)((Dictionary<string, object>)((Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(created))["data"])["id"];
+            string deviceId = Stand.Data(created)["id"];
             Assert.True(await networkManager.PutExistingDevice(deviceId, "Renamed", "Calls Label", "1", "1"));
             Assert.Equal("{\"id\":\"" + deviceId + "\",\"name\":\"Renamed\",\"ip\":\"Calls Label\",\"port\":0,\"restaurantId\":1,\"typeId\":\"1\"}", Stand.Body("util/device/update"));
             Assert.False(await networkManager.PutExistingDevice("no-such-id", "Renamed", "Calls Label", "1", "1"));
@@ -122,12 +122,12 @@ namespace IxleLix.Tests
             var manager = new HardwareRequestManager(networkManager, location.Name, "localhost");
             await manager.UpdateDevices();
             await manager.UpdateDevices();
-            var types = (object[])((Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(await networkManager.GetDeviceTypeListAsync()))["data"];
-            string zebraType = types.Cast<Dictionary<string, object>>().First(t => (string)t["typeName"] == "ZEBRA")["id"] as string;
+            IEnumerable types = Stand.Data(await networkManager.GetDeviceTypeListAsync());
+            string zebraType = (string)types.Cast<Dictionary<string, object>>().First(t => (string)t["typeName"] == "ZEBRA")["id"];
             foreach (string[] device in new[] { new[] { "Label Shipping", "SHIPPING" }, new[] { "Label Plain", "ZEBRA" } })
             {
                 string created = await networkManager.PostNewDevice(device[0], location.Name, device[0], zebraType);
-                string deviceId = (string)((Dictionary<string, object>)((Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(created))["data"])["id"];
+                string deviceId = Stand.Data(created)["id"];
                 Assert.True(await networkManager.PostDeviceLocationSave(deviceId, location.remoteId, location.remoteId, device[1], true));
             }
             string id = location.remoteId;

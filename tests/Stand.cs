@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -60,11 +61,29 @@ namespace IxleLix.Tests
             return await NetMgr.GetLocationDetails(name);
         }
 
-        public static HardwareRequestManager StartAgent(Location location)
+        /// <summary>
+        /// Runs the job while an agent's loop polls for the location, as Program runs it.
+        /// </summary>
+        public static async Task WithAgent(Location location, Func<Task> job)
         {
             var agent = new HardwareRequestManager(NetMgr, location.Name, "localhost");
             agent.StartInfiniteLoop();
-            return agent;
+            try
+            {
+                await job();
+            }
+            finally
+            {
+                agent.StopInfiniteLoop();
+            }
+        }
+
+        /// <summary>
+        /// The data of a server answer, read as the agent reads it.
+        /// </summary>
+        public static dynamic Data(string answer)
+        {
+            return new JavaScriptSerializer().Deserialize<dynamic>(answer)["data"];
         }
 
         /// <summary>
@@ -75,8 +94,8 @@ namespace IxleLix.Tests
             List<Dictionary<string, object>> devices = null;
             await WaitUntil(async () =>
             {
-                var answer = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(await NetMgr.GetLocationDeviceAsync(location.remoteId));
-                devices = ((object[])((Dictionary<string, object>)answer["data"])["devices"]).Cast<Dictionary<string, object>>().ToList();
+                IEnumerable entries = Data(await NetMgr.GetLocationDeviceAsync(location.remoteId))["devices"];
+                devices = entries.Cast<Dictionary<string, object>>().ToList();
                 return devices.Count >= count;
             }, count + " devices at " + location.Name);
             return devices;
