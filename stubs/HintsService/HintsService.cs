@@ -162,11 +162,12 @@ namespace HintsService
             }
             string route = method + " " + path.Substring(Api.Length);
             Dictionary<string, object> json = null;
-            if ((method == "POST" || method == "PUT") && !multipart && !route.StartsWith("POST hardware/activity/"))
+            if ((method == "POST" || method == "PUT") && !multipart)
             {
                 json = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(text);
             }
             Match match;
+            BlockingCollection<object> poll = null;
             lock (state)
             {
                 switch (route)
@@ -240,17 +241,18 @@ namespace HintsService
                     }
                     if (method == "POST")
                     {
-                        activities[locationName].Add(new JavaScriptSerializer().DeserializeObject(text));
+                        activities[locationName].Add(json);
                         return Success(null);
                     }
                     lastPolls[locationName] = DateTime.UtcNow;
+                    poll = activities[locationName];
                 }
             }
-            if (match.Success)
+            if (poll != null)
             {
                 // The long poll waits outside the lock, so that a request can be queued meanwhile.
                 object activity;
-                if (activities[Uri.UnescapeDataString(match.Groups[2].Value)].TryTake(out activity, TimeSpan.FromSeconds(4)))
+                if (poll.TryTake(out activity, TimeSpan.FromSeconds(4)))
                 {
                     return Success(activity);
                 }
