@@ -103,6 +103,11 @@ namespace IxleLix {
                 if (!zebraFound) {
                     await networkManager.PostNewDeviceType("LABEL", "ZEBRA", 1);
                 }
+                // Devices are posted only once every type id is known; the next loop pass reads
+                // the ids of the types posted above.
+                if (WiaTypeId == null || ReceiptTypeId == null || ZebraTypeId == null) {
+                    return;
+                }
                 //detect pre-1.12.13 install which didn't have machineUUID issue
                 bool preMachineDevice = false;
                 var hintsDevicesToUpdate = new List<HintsDevice>();//use to mark currently connected devices as online
@@ -156,8 +161,8 @@ namespace IxleLix {
                         }
                     }
                     if (hintsDevice.StatusFlag == "1") {
-                        // status has been updated, stop searching
-                        break;
+                        // status has been updated, go on to the next server record
+                        continue;
                     }
                     //wia last
                     foreach (var wiaItem in wiaList) {
@@ -574,6 +579,7 @@ namespace IxleLix {
                 foreach (var wiaScanner in list) {
                     if (wiaScanner.Id == request.DeviceId) {
                         found = true;
+                        imgFilename = null;
                         networkManager.SendStatusUpdate(StatusLevel.INFO, "Scanning...");
                         try {
                             // A scan failure reports its error, and then the empty filename also
@@ -672,8 +678,8 @@ namespace IxleLix {
                     networkManager.SendStatusUpdate(StatusLevel.ERROR, "Selected receipt printer cannot be located. Check Hardware Agent Configuration.");
                 }
             } else if (request is AgentRefreshDevicesRequest) {
-                //Kick off refresh but do not await it
-                UpdateDevices();
+                // Awaited, so that no other update pass starts while this one runs
+                await UpdateDevices();
             } else {
                 networkManager.SendStatusUpdate(StatusLevel.ERROR, "Unsupported Request Received...");
             }

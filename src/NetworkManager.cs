@@ -414,6 +414,7 @@ namespace IxleLix
             Image image = Image.FromFile(filePath);
             MemoryStream ms = new MemoryStream();
             image.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
+            image.Dispose();
             byte[] byteArrayIn = ms.ToArray();
             var form = new MultipartFormDataContent();
 

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
+using HintsService;
 using IxleLix.Objects;
 using Xunit;
 
@@ -52,6 +53,24 @@ namespace IxleLix.Tests
         public async Task AgentRegistersDevicesWithTheirRolesAndAgainWhenAsked()
         {
             string devices = Stand.Devices("scanners/scan-reg=Flatbed Reg", "printers/Receipt Reg=EPSON TM-T20 Receipt");
+            // Against a server without device types, the first pass only creates them, and the
+            // next registers the devices with the types' ids.
+            Stand.Server.Stop();
+            var fresh = new HintsServer("Fresh");
+            fresh.Start();
+            try
+            {
+                var firstAgent = new HardwareRequestManager(Stand.NetMgr, "Fresh", "localhost");
+                await firstAgent.UpdateDevices();
+                Assert.DoesNotContain(fresh.Received, r => r[1].EndsWith("util/device/create"));
+                await firstAgent.UpdateDevices();
+                Assert.Equal(2, fresh.Received.Count(r => r[1].EndsWith("util/device/create") && r[2].Contains("\"typeId\":\"")));
+            }
+            finally
+            {
+                fresh.Stop();
+                Stand.Server.Start();
+            }
             Location location = await Stand.NewLocation("Register");
             long log = Stand.LogLength;
             await Stand.WithAgent(location, async () =>
